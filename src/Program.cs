@@ -14,10 +14,10 @@ namespace TestFileZip
         {
             strOTimeStart = System.DateTime.Now.ToString();            
 
-            string strRootWorkingDir = @"C:\ziptest";
-            string strZipDir = strRootWorkingDir + @"\zipped";
+            string strRootWorkingDir = args.Length > 0 ? args[0] : @"C:\ziptest";
+            string strZipDir = Path.Combine(strRootWorkingDir, "zipped");
 
-            string strProcessedDir = strRootWorkingDir + @"\processed";
+            string strProcessedDir = Path.Combine(strRootWorkingDir, "processed");
             if (bolConsoleOutput) { System.Console.WriteLine("Starting to process the backup directory..."); }
             if (ProcessBackupDir(strRootWorkingDir, strZipDir, strProcessedDir))
             {
@@ -107,7 +107,7 @@ namespace TestFileZip
                 {
                     if (bolConsoleOutput) { System.Console.WriteLine("Processing: " + strFileName + " ..."); }
 
-                    string strFullyQualifiedFileName = strDBBackupDir + "\\" + strFileName;
+                    string strFullyQualifiedFileName = Path.Combine(strDBBackupDir, strFileName);
                     FileInfo finfFile = new FileInfo(strFullyQualifiedFileName);
                     if (bolConsoleOutput) { System.Console.WriteLine("Zipping file: " + strFileName + " ..."); }
 
@@ -120,30 +120,28 @@ namespace TestFileZip
                             // Once the archive passes about 20 MB, it is split into segment files
                             // beside the .zip. A value of zero would produce a single file.
                             zip.MaxOutputSegmentSize = 20480000;
-                            // Cuts the last three characters so "zip" can be appended, e.g.
-                            // "db.bak" gives "db." and then "db.zip". This assumes a three-letter
-                            // extension; "a.gz" would become "a" and save as "azip".
-                            string strFilegNoExt = finfFile.Name.Substring(0, finfFile.Name.Length - 3);
+                            // Drops the extension so ".zip" can be appended, e.g. "db.bak" gives
+                            // "db" and then "db.zip", "a.gz" gives "a.zip" and "README" "README.zip".
+                            string strFilegNoExt = Path.GetFileNameWithoutExtension(finfFile.Name);
                             zip.SaveProgress += SaveProgress;
                             // Blocks until every segment has been written. The zipped folder must
                             // already exist, because nothing here creates it.
-                            zip.Save(strZipDir + "\\" + strFilegNoExt + "zip");
+                            zip.Save(Path.Combine(strZipDir, strFilegNoExt + ".zip"));
                         }
                         catch (ZipException)
                         {
                             bolSuccess = false;
                             if (bolConsoleOutput) { System.Console.WriteLine("An error occured when trying to zip files, please look into it. Execution stopping..."); }
+                            return bolSuccess;
                         }
                     }
 
                     if (bolConsoleOutput) { System.Console.WriteLine("Zipping file: " + strFileName + " complete."); }
                     if (bolConsoleOutput) { System.Console.WriteLine("Moving file: " + strFileName + " to " + strProcessedDir + " ..."); }
-                    // This runs even when the ZipException handler above has cleared bolSuccess,
-                    // so the original is moved and the loop goes on to the next file. Only an
-                    // exception here or outside the inner try ends the loop. The move throws if a
-                    // file of the same name already exists in the processed folder.
-                    finfFile.MoveTo(strProcessedDir + "\\" + strFileName);
+                    // The move throws if a file of the same name already exists in the processed folder.
+                    finfFile.MoveTo(Path.Combine(strProcessedDir, strFileName));
                     if (bolConsoleOutput) { System.Console.WriteLine("Moved file: " + strFileName + " to " + strProcessedDir); }
+                    strOFileList += (strOFileList.Length > 0 ? ", " : "") + strFileName;
                 }
             }
             catch (System.Exception)
