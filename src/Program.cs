@@ -122,11 +122,11 @@ namespace TestFileZip
                             zip.MaxOutputSegmentSize = 20480000;
                             // Drops the extension so ".zip" can be appended, e.g. "db.bak" gives
                             // "db" and then "db.zip", "a.gz" gives "a.zip" and "README" "README.zip".
-                            string strFilegNoExt = Path.GetFileNameWithoutExtension(finfFile.Name);
+                            string strFileNoExt = Path.GetFileNameWithoutExtension(finfFile.Name);
                             zip.SaveProgress += SaveProgress;
                             // Blocks until every segment has been written. The zipped folder must
                             // already exist, because nothing here creates it.
-                            zip.Save(Path.Combine(strZipDir, strFilegNoExt + ".zip"));
+                            zip.Save(Path.Combine(strZipDir, strFileNoExt + ".zip"));
                         }
                         catch (ZipException)
                         {
